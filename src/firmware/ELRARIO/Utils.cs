@@ -1,0 +1,38 @@
+using System;
+
+namespace ELRARIO
+{
+    class Utils
+    {
+        private static byte[] returnBytes = new byte[128];
+        public static int getField(byte[] inBytes, byte inToken, int desiredField, ref byte[] returnField)
+        {
+            int field = 0;
+            int returnIndex = 0;
+            byte token;
+            bool bStartCopy = false;
+
+            token = inToken;
+
+            System.Array.Clear(returnBytes, 0, returnBytes.Length);
+
+            for (int i = 0; i < inBytes.Length; i++)
+            {
+                if (inBytes[i] == token && !bStartCopy)
+                    field++;
+                else if (field == desiredField)
+                {
+                    bStartCopy = true;
+                    if (inBytes[i] == token || inBytes[i] == (byte)0x0A || inBytes[i] == (byte)0x0D )//LF for Smartconnect, TERMINATING CHARACTERS?
+                        return 1;
+                    if (returnIndex < returnField.Length)
+                    {
+                        returnField[returnIndex] = inBytes[i];
+                        returnIndex++;
+                    }
+                }
+            }
+            return 0;
+        }
+    }
+}
