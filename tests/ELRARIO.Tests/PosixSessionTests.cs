@@ -6,6 +6,7 @@ using System.Linq;
 using System.Text;
 using System.Threading;
 using ELRARIO;
+using ELRARIO.FileTransfer;
 using ELRARIO.PosixClient;
 using Xunit;
 
@@ -87,6 +88,14 @@ namespace ELRARIO.Tests
             Assert.Equal(0, session.Login());
             Assert.Equal(0, session.ZModemReceiveTransaction("fetched.bin", local));
             Assert.Equal(everyByte(), File.ReadAllBytes(Path.Combine(local, "fetched.bin")));
+
+            // a ZRINIT without CANFC32: sz sends CRC-16 frames
+            string local16 = Directory.CreateTempSubdirectory().FullName;
+            sp.Write("sz fetched.bin\r");
+            ZmodemReceiver zmr = new ZmodemReceiver(sp, false);
+            zmr.filePrefix = local16;
+            while (zmr.doTasks());
+            Assert.Equal(everyByte(), File.ReadAllBytes(Path.Combine(local16, "fetched.bin")));
         }
 
         [Fact]

@@ -93,8 +93,8 @@ namespace ELRARIO.FileTransfer
                     return true;
                 case ZFIN:
                     sendHexHeader(ZFIN, 0);
-                    readline(sp, RXTIMEOUT);//OO
-                    readline(sp, RXTIMEOUT);
+                    readbyte(RXTIMEOUT);//OO
+                    readbyte(RXTIMEOUT);
                     return close();
                 case GOTCAN:
                     return close();
