@@ -52,12 +52,9 @@ namespace ELRARIO.Tests
             Assert.True(File.Exists(Path.Combine(home, "made")));
 
             Assert.Equal(0, session.Broadcast("hello from ELRARIO"));
-            string log = Path.Combine(home, "broadcast.log");
-            for (int i = 0; i < 50 && !File.Exists(log); i++)
-                Thread.Sleep(100);
-            Assert.Equal("hello from ELRARIO", File.ReadAllLines(log).Last());
-
+            // Logout waits for the prompt that follows the broadcast
             Assert.Equal(0, session.Logout());
+            Assert.Equal("hello from ELRARIO", File.ReadAllLines(Path.Combine(home, "broadcast.log")).Last());
             Assert.Equal((int)PosixSession.ERROR.NOCARRIER, session.CheckForPrompt());
         }
 
