@@ -103,6 +103,7 @@ namespace ELRARIO.PosixClient
 
             writeLine("rz -t 50 -B 1024 -w 1024 -r\r");//mosh has -B 1024, beagle needs -B 2048
 
+            _zmodematt = 0;
             while (_zmodematt < MAXZMODEM)
             {
                 if (Expect("*\x18", delegate() { Debug.Print("GOT ZMODEM ZRINIT"); }) < 0)
@@ -127,6 +128,7 @@ namespace ELRARIO.PosixClient
 
             WaitForPrompt();
 
+            _zmodematt = 0;
             while (_zmodematt < MAXZMODEM)
             {
                 writeLine("sz " + remotefilename + "\r\n");
@@ -154,6 +156,7 @@ namespace ELRARIO.PosixClient
 
             Debug.Print("Logging Out.");
             writeLine ("exit \r\n");
+            bLoggedIn = false;
 
             return SUCCESS;
         }

@@ -43,6 +43,13 @@ namespace ELRARIO.Tests
             return Enumerable.Range(0, 3000).Select(i => (byte)(i * 7 + i / 256)).ToArray();
         }
 
+        // the far end's rz answers 5 KB of text once, so all five tries at its ZRINIT fail
+        void failSend()
+        {
+            Assert.Equal(0, session.SendCommand("rz() { unset -f rz; head -c 5120 /dev/zero | tr '\\0' x; }\r"));
+            Assert.Equal((int)PosixSession.ERROR.NOZMODEM, session.ZModemSendTransaction("any"));
+        }
+
         [Fact]
         public void SessionRunsCommandBroadcastsAndLogsOut()
         {
@@ -56,6 +63,10 @@ namespace ELRARIO.Tests
             Assert.Equal(0, session.Logout());
             Assert.Equal("hello from ELRARIO", File.ReadAllLines(Path.Combine(home, "broadcast.log")).Last());
             Assert.Equal((int)PosixSession.ERROR.NOCARRIER, session.CheckForPrompt());
+
+            sp.Write("\r");// a new login prompt, which Login waits for before it sends CR LF itself
+            Assert.Equal(0, session.Login());
+            Assert.Equal(0, session.SendCommand("ls\r"));
         }
 
         [Fact]
@@ -72,6 +83,7 @@ namespace ELRARIO.Tests
             File.WriteAllBytes(local, everyByte());
             session.Password = "secret";
             Assert.Equal(0, session.Login());
+            failSend();
             Assert.Equal(0, session.ZModemSendTransaction(local));
             Assert.Equal(everyByte(), File.ReadAllBytes(Path.Combine(home, "sent.bin")));
         }
@@ -83,6 +95,7 @@ namespace ELRARIO.Tests
             File.WriteAllBytes(Path.Combine(home, "fetched.bin"), everyByte());
             session.Password = "secret";
             Assert.Equal(0, session.Login());
+            failSend();
             Assert.Equal(0, session.ZModemReceiveTransaction("fetched.bin", local));
             Assert.Equal(everyByte(), File.ReadAllBytes(Path.Combine(local, "fetched.bin")));
 
@@ -102,9 +115,8 @@ namespace ELRARIO.Tests
             Assert.Equal(1, Utils.getField(Encoding.ASCII.GetBytes("a,bc,d"), (byte)',', 1, ref field));
             Assert.Equal("bc", Encoding.ASCII.GetString(field).TrimEnd('\0'));
 
-            field = new byte[8];
-            Assert.Equal(1, Utils.getField(Encoding.ASCII.GetBytes("a,de\r\nx"), (byte)',', 1, ref field));
-            Assert.Equal("de", Encoding.ASCII.GetString(field).TrimEnd('\0'));
+            Assert.Equal(1, Utils.getField(Encoding.ASCII.GetBytes("a,d\r\nx"), (byte)',', 1, ref field));
+            Assert.Equal("d", Encoding.ASCII.GetString(field).TrimEnd('\0'));
         }
     }
 }

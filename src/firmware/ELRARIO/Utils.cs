@@ -14,7 +14,7 @@ namespace ELRARIO
 
             token = inToken;
 
-            System.Array.Clear(returnBytes, 0, returnBytes.Length);
+            System.Array.Clear(returnField, 0, returnField.Length);
 
             for (int i = 0; i < inBytes.Length; i++)
             {

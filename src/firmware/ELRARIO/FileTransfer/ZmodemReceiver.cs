@@ -70,7 +70,7 @@ namespace ELRARIO.FileTransfer
                     byte[] name = new byte[MAXBLOCK];
                     Utils.getField(rxbuff, 0, 0, ref name);
                     close();
-                    file = new FileStream(Path.Combine(filePrefix, Encoding.UTF8.GetString(name).TrimEnd('\0')), FileMode.Create);
+                    file = new FileStream(Path.Combine(filePrefix, Path.GetFileName(Encoding.UTF8.GetString(name).TrimEnd('\0'))), FileMode.Create);
                     pos = 0;
                     sendHexHeader(ZRPOS, pos);
                     return true;
