@@ -9,21 +9,18 @@ namespace ELRARIO
         {
             int field = 0;
             int returnIndex = 0;
-            byte token;
             bool bStartCopy = false;
-
-            token = inToken;
 
             System.Array.Clear(returnField, 0, returnField.Length);
 
             for (int i = 0; i < inBytes.Length; i++)
             {
-                if (inBytes[i] == token && !bStartCopy)
+                if (inBytes[i] == inToken && !bStartCopy)
                     field++;
                 else if (field == desiredField)
                 {
                     bStartCopy = true;
-                    if (inBytes[i] == token || inBytes[i] == (byte)0x0A || inBytes[i] == (byte)0x0D )//LF for Smartconnect, TERMINATING CHARACTERS?
+                    if (inBytes[i] == inToken || inBytes[i] == 0x0A || inBytes[i] == 0x0D )//LF for Smartconnect, TERMINATING CHARACTERS?
                         return 1;
                     if (returnIndex < returnField.Length)
                     {
