@@ -414,7 +414,7 @@ namespace ELRARIO.PosixClient
                     Debug.Print("NO CARRIER RECEIVED");
                     return (int) ERROR.NOCARRIER;
                 case 1:
-                    return 0;
+                    return SUCCESS;
                 default:
                     return (int) ERROR.NORESP;
             }
