@@ -405,9 +405,9 @@ namespace ELRARIO.PosixClient
             }
         }
 
-        public int SendCommand(string p)
+        public int SendCommand(string command)
         {
-            writeLine (p);
+            writeLine (command);
             switch (ExpectEither("NO CARRIER", CommandPrompt))
             {
                 case 0: 
