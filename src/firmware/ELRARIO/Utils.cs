@@ -4,7 +4,6 @@ namespace ELRARIO
 {
     class Utils
     {
-        private static byte[] returnBytes = new byte[128];
         public static int getField(byte[] inBytes, byte inToken, int desiredField, ref byte[] returnField)
         {
             int field = 0;
